@@ -13,6 +13,7 @@ internal static partial class CitadelLaunch
     internal const string Executable = "Citadel.exe";
     internal const string BackupExecutable = "Citadel.previous.exe";
     internal const string Manifest = "citadel-launch.json";
+    internal const string SingleInstanceMutex = @"Global\Citadel.Desktop.5d845168-5787-4942-9237-da77315ce06f";
     internal static string ContentDirectory { get; } =
         ResolveContentDirectory(AppContext.BaseDirectory, AppUpdater.CurrentVersion);
     private const string ContentFolder = ".citadel-content";
@@ -59,7 +60,7 @@ internal static partial class CitadelLaunch
                 if (previous is not null && !previous.WaitForExit(20000))
                     throw new IOException("Citadel did not close in time. Close it before trying the update again.");
             }
-            using Mutex singleInstance = new(false, @"Global\Citadel.Desktop.5d845168-5787-4942-9237-da77315ce06f");
+            using Mutex singleInstance = new(false, SingleInstanceMutex);
             bool acquired;
             // Zero timeout never blocks. An abandoned mutex means the last owner died, and this
             // thread now owns it.
@@ -263,6 +264,27 @@ internal static partial class CitadelLaunch
             !File.Exists(Path.Combine(folder, "web", "attachment-catalog.json")) ||
             !File.Exists(Path.Combine(folder, "data", "operator-profiles.json")))
             throw new IOException("The Citadel update is missing required app files.");
+    }
+
+    private static bool IsVerifiedRelease(string path, Version version, string? manifest = null)
+    {
+        manifest ??= Path.Combine(Path.GetDirectoryName(path)!, Manifest);
+        try
+        {
+            if (!File.Exists(path) || !File.Exists(manifest) || IsLink(path) || IsLink(manifest)) return false;
+            LaunchRelease? release = JsonSerializer.Deserialize<LaunchRelease>(File.ReadAllText(manifest), LicenseCrypto.Json);
+            if (release is null || release.Channel != "citadel" || release.Version != version.ToString(2) ||
+                release.Size != new FileInfo(path).Length)
+                return false;
+            using SHA256 sha256 = SHA256.Create();
+            using FileStream executable = File.OpenRead(path);
+            string hash = BitConverter.ToString(sha256.ComputeHash(executable)).Replace("-", "");
+            return string.Equals(hash, release.Sha256, StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return false;
+        }
     }
 
     private static bool IsCitadelPath(string path) =>
