@@ -24,11 +24,11 @@ internal static class CompanionLoginDiscovery
             {
                 using JsonDocument request = JsonDocument.Parse(received.Buffer);
                 if (request.RootElement.GetProperty("kind").GetString() != Kind) continue;
-                string dispatch = request.RootElement.GetProperty("nonce").GetString() ?? "";
+                string nonce = request.RootElement.GetProperty("nonce").GetString() ?? "";
                 // The nonce must be 32 hex digits. It is echoed back so the requester can match
                 // the reply.
-                if (!Guid.TryParseExact(dispatch, "N", out _)) continue;
-                CompanionLoginOffer offer = new(Kind, dispatch, flowId, Environment.MachineName);
+                if (!Guid.TryParseExact(nonce, "N", out _)) continue;
+                CompanionLoginOffer offer = new(Kind, nonce, flowId, Environment.MachineName);
                 byte[] response = JsonSerializer.SerializeToUtf8Bytes(offer, LicenseCrypto.Json);
                 await client.SendAsync(response, received.RemoteEndPoint, token).ConfigureAwait(false);
             }
